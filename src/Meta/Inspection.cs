@@ -1,0 +1,8 @@
+namespace Zalnovel.Meta
+{
+    public class Inspection
+    {
+        public Severity Severity { get; set; }
+        public string Error { get; set; }
+    }
+}

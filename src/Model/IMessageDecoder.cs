@@ -1,0 +1,10 @@
+/*
+ * Turns a message kind and code pair into display text.
+ */
+namespace Zalnovel.Model
+{
+    public interface IMessageDecoder
+    {
+        string FormatMessage(string kind, string code);
+    }
+}

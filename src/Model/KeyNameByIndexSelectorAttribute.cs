@@ -1,0 +1,9 @@
+namespace Zalnovel.Model
+{
+    public class KeyNameByIndexSelectorAttribute : MetaTextSelectAttribute
+    {
+        public KeyNameByIndexSelectorAttribute(int index) : base(new KeyNameByIndexSelector(index))
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Zalnovel.Model
+{
+    public class MetaTextIgnoreAttribute : MetaTextSelectAttribute
+    {
+        public MetaTextIgnoreAttribute() : base(null)
+        {
+        }
+    }
+}

@@ -1,0 +1,17 @@
+/*
+ * Deletes the folder with everything in it when it exists; otherwise creates it.
+ */
+using System.IO;
+
+namespace Zalnovel.Platform {
+    public static class Folder {
+        public static void Clear(string temp) {
+            if (Directory.Exists(temp)) {
+                Directory.Delete(temp, true);
+            } else {
+                Directory.CreateDirectory(temp);
+            }
+
+        }
+    }
+}
