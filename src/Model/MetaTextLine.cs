@@ -321,7 +321,7 @@ namespace Zalnovel.Model
                 if (l1 < 0) l1 = s.Length;
                 int l2 = s.IndexOf("|", StringComparison.Ordinal);
                 if (l2 < 0) l2 = s.Length;
-                int l3 = Math.Min(l1, l2);
+                int l3 = System.Math.Min(l1, l2);
                 return s.Substring(0, l3);
             }
             p++;
@@ -382,7 +382,7 @@ namespace Zalnovel.Model
             if (l11 < 0) l11 = s.Length;
             int l21 = s.IndexOf("|", p, StringComparison.Ordinal);
             if (l21 < 0) l21 = s.Length;
-            int l = Math.Min(l11, l21);
+            int l = System.Math.Min(l11, l21);
             var r = s.Substring(0, l);
             return r;
         }

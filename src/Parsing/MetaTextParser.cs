@@ -35,7 +35,7 @@ namespace Zalnovel.Parsing {
     /// </summary>
     /// <param name="file">Имя файла вместе с путем до него</param>
     /// <param name="reporter">Репортер - объект для обработки ошибок если они происходят</param>
-    public static MetaTextLine ParseFile(string file, IMetaTextLoggingStream reporter) {
+    public static MetaTextLine ParseFile(string file, IMetaTextLoggingStream reporter = null) {
       if (reporter == null) reporter = Terminator.Instance;
       try {
         using (TextReader source = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Encoding.GetEncoding(1251))) {

@@ -10,6 +10,7 @@ namespace Zalnovel.Tools.Lisp.Optimizer
     {
         static void Main(string[] args)
         {
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             string path = args[0];
 
             FunctionTable table = new FunctionTable();
