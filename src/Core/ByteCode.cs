@@ -77,7 +77,7 @@ namespace Zalnovel.Core
 
             float x;
 
-            if (Single.TryParse(value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out x))
+            if (Single.TryParse(value, NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out x))
             {
                 data.Add(0x0C);
 

@@ -107,7 +107,7 @@ namespace Zalnovel.Core
         {
             if (!IsArray(x))
                 return false;
-            var data = UnwindExpression(x);
+            var data = x.Substring(1, x.Length - 2);
             var items = data.Split(',');
             foreach (var item in items)
             {

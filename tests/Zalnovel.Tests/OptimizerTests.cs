@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -18,6 +19,31 @@ namespace Zalnovel.Tests
             return dir;
         }
 
+        // "lds 1; l1:; jump l1" stands for the lines "lds<TAB>1", "l1:", "jump<TAB>l1".
+        static Function Optimized(string asm)
+        {
+            var lines = ("function F; " + asm).Split("; ").Select(l => l.StartsWith("function") || l.IndexOf(' ') < 0 ? l : l.Remove(l.IndexOf(' '), 1).Insert(l.IndexOf(' '), "\t")).ToList();
+            int index = 0;
+            var function = new Function();
+            function.Load(lines, ref index);
+            function.Optimize(new Dictionary<string, AsmInstruction>());
+            return function;
+        }
+
+        static string Listing(string asm)
+        {
+            return string.Join("; ", Optimized(asm).CodeSegment.Select(c => c.Argument == "" ? c.Name : c.Name + " " + c.Argument));
+        }
+
+        static byte[] DataSegment(string asm)
+        {
+            var function = Optimized(asm);
+            var table = new FunctionTable();
+            table.Add(function);
+            table.GenerateCodeSegment(new List<Function> { function });
+            return table.GenerateDataSegment();
+        }
+
         [Fact]
         public void ProgramWritesListingsSegmentsAndDefFile()
         {
@@ -35,6 +61,84 @@ namespace Zalnovel.Tests
             Assert.Equal(new byte[] { 5, 3, 0, 0, 0, 0x10, 7, 0, 0, 0, 0x0A, 16, 0, 0, 0, 0 }, code.Take(16).ToArray());
             var data = File.ReadAllBytes(Path.Combine(dir, "data.segment"));
             Assert.Equal(new byte[] { 5, 7, 6, 1, (byte)'h', (byte)'i', 0 }, data.Take(7).ToArray());
+        }
+
+        [Theory]
+        [InlineData("lds \"a\"; lds \"b\"; add 2; return", "lds \"ab\"; add 1; return")]
+        [InlineData("lds \"a\"; lds \"b\"; lds \"c\"; add 3; return", "lds \"abc\"; add 1; return")]
+        public void ConstantStringsAreJoinedInOrder(string asm, string expected)
+        {
+            Assert.Equal(expected, Listing(asm));
+        }
+
+        [Theory]
+        // a removed jump that was the target of a later backward jump
+        [InlineData("lds 1; pop #01; l1:; jump l2; l2:; call Foo; njump l1; return", "lds 1; pop #01; call Foo; njump -1; return")]
+        // lds False; njump, eqjump 2; jump and neqjump 2; jump folded into one backward jump
+        [InlineData("l1:; call Foo; lds False; njump l1; return", "call Foo; jump -1; return")]
+        [InlineData("l1:; call Foo; eq 2; njump l2; jump l1; l2:; return", "call Foo; eqjump -1; return")]
+        [InlineData("l1:; call Foo; eq 2; cjump l2; jump l1; l2:; return", "call Foo; neqjump -1; return")]
+        public void BackwardJumpsKeepTheirTarget(string asm, string expected)
+        {
+            Assert.Equal(expected, Listing(asm));
+        }
+
+        [Fact]
+        public void JumpIsNotThreadedIntoConditionalJump()
+        {
+            // a && b: with both true "yes" is printed
+            Assert.Equal("push #01; njump 3; push #02; jump 2; lds False; njump 3; lds \"yes\"; call Print; return",
+                Listing("push #01; njump l1; push #02; jump l2; l1:; lds False; l2:; njump l3; lds \"yes\"; call Print; l3:; return"));
+        }
+
+        [Theory]
+        [InlineData("lds 10; lds 3; pop $00; pop $01; push $00; push $01; sub 2; return", "lds 10; lds 3; pop $00; pop $01; push $00; push $01; sub 2; return")]
+        [InlineData("lds 10; lds 3; pop $00; pop $01; push $01; push $00; sub 2; return", "lds 10; lds 3; sub 2; return")]
+        public void OnlyPopsPushedBackInOrderAreRemoved(string asm, string expected)
+        {
+            Assert.Equal(expected, Listing(asm));
+        }
+
+        [Theory]
+        [InlineData("lds 5; pop $00; push $00; pop #01; lds 7; pop $00; push $00; call Print; push $00; return",
+            "lds 5; peek $00; pop #01; lds 7; peek $00; call Print; push $00; return")]
+        [InlineData("local 1; call Foo; pop $00; push $00; pop #01; call Bar; peek #01; push $00; call Print; return",
+            "local 1; call Foo; peek $00; pop #01; call Bar; peek #01; push $00; call Print; return")]
+        [InlineData("local 1; call Foo; pop $00; push $00; pop #01; call Bar; peek $00; push #01; call Print; return",
+            "call Foo; pop #01; call Bar; push #01; call Print; return")]
+        public void PeekCountsAsWriteOfItsRegister(string asm, string expected)
+        {
+            Assert.Equal(expected, Listing(asm));
+        }
+
+        [Theory]
+        [InlineData("local 1; lds 0; pop $00; l1:; push $00; lds 1; add 2; pop $00; push $00; call Print; jump l1; return",
+            "local 1; lds 0; pop $00; push $00; lds 1; add 2; peek $00; call Print; jump -5; return")]
+        [InlineData("local 1; lds 0; pop $00; l1:; push $00; lds 1; add 2; pop $00; push $00; push $00; pop #01; call Print; jump l1; return",
+            "local 1; lds 0; pop $00; push $00; lds 1; add 2; peek $00; mov #01,$00; call Print; jump -6; return")]
+        [InlineData("local 1; lds 0; pop $00; l1:; push $00; call Print; push $00; lds 1; add 2; pop $00; push $00; pop #01; jump l1; return",
+            "local 1; lds 0; pop $00; push $00; call Print; push $00; lds 1; add 2; peek $00; pop #01; jump -7; return")]
+        public void RegisterCarriedRoundLoopIsKept(string asm, string expected)
+        {
+            Assert.Equal(expected, Listing(asm));
+        }
+
+        [Theory]
+        [InlineData("local 1; lds 0; pop $00; l1:; push $00; call Print; push $00; lds 1; add 2; pop $00; jump l1",
+            "local 1; lds 0; pop $00; push $00; call Print; push $00; lds 1; add 2; pop $00; jump -6")]
+        [InlineData("local 1; lds 0; pop $00; l1:; push $00; call Print; call Next; pop $00; call More; njump l1",
+            "local 1; lds 0; pop $00; push $00; call Print; call Next; pop $00; call More; njump -5")]
+        public void LoopEndingTheFunctionIsSeen(string asm, string expected)
+        {
+            Assert.Equal(expected, Listing(asm));
+        }
+
+        [Theory]
+        [InlineData("lds {1,2,3}; return", new byte[] { 0x08, 3, 0, 0, 0, 1, 2, 3 })]
+        [InlineData("lds -1.5; return", new byte[] { 0x0C, 0, 0, 0xC0, 0xBF })]
+        public void ConstantsAreStoredWithTheirTag(string asm, byte[] expected)
+        {
+            Assert.Equal(expected, DataSegment(asm).Skip(3).Take(expected.Length).ToArray());
         }
     }
 }

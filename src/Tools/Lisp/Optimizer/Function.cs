@@ -177,17 +177,13 @@ namespace Zalnovel.Tools.Lisp.Optimizer
             while (i < CodeSegment.Count - 1)
                 if (CanCompressEqjumpJump(i))
                 {
-                    CodeSegment[i].Name = "neqjump";
-                    var arg = CodeSegment[i + 1].Argument;
-                    RemoveInstruction(i + 1);
-                    CodeSegment[i].Argument = arg;
+                    CodeSegment[i + 1].Name = "neqjump";
+                    RemoveInstruction(i);
                 }
                 else if (CanCompressNeqjumpJump(i))
                 {
-                    CodeSegment[i].Name = "eqjump";
-                    var arg = CodeSegment[i + 1].Argument;
-                    RemoveInstruction(i + 1);
-                    CodeSegment[i].Argument = arg;
+                    CodeSegment[i + 1].Name = "eqjump";
+                    RemoveInstruction(i);
                 }
                 else i++;
         }
@@ -491,7 +487,7 @@ namespace Zalnovel.Tools.Lisp.Optimizer
 
         bool HasCycles()
         {
-            for (var i = 0; i < CodeSegment.Count - 1; i++)
+            for (var i = 0; i < CodeSegment.Count; i++)
             {
                 if (IsJump(CodeSegment[i]) && CodeSegment[i].Argument.StartsWith("-"))
                     return true;
@@ -597,12 +593,14 @@ namespace Zalnovel.Tools.Lisp.Optimizer
         {
             for (var i = start; i < CodeSegment.Count; i++)
             {
+                if (CodeSegment[i].Name == "jump" && CodeSegment[i].Argument.StartsWith("-")) return false;
                 if (CodeSegment[i].Argument == argument)
                 {
                     switch (CodeSegment[i].Name)
                     {
                         case "get2g":
                         case "pop":
+                        case "peek":
                             return false;
                     }
                 }
@@ -625,12 +623,8 @@ namespace Zalnovel.Tools.Lisp.Optimizer
             {
                 if (IsDirectJump(i))
                 {
-                    CodeSegment[i].Name = "jump";
-                    var arg = CodeSegment[i + 1].Argument;
-                    CodeSegment[i].Argument = arg;
-                    i++;
+                    CodeSegment[i + 1].Name = "jump";
                     RemoveInstruction(i);
-                    CodeSegment[i - 1].Argument = arg;
                 }
                 else if (IsNeverFiredJump(i))
                 {
@@ -680,7 +674,7 @@ namespace Zalnovel.Tools.Lisp.Optimizer
                 if (CodeSegment[i].Name == "jump")
                 {
                     var count = Int32.Parse(CodeSegment[i].Argument);
-                    if (IsJump(CodeSegment[i + count]))
+                    if (CodeSegment[i + count].Name == "jump")
                     {
                         CodeSegment[i].Name = CodeSegment[i + count].Name;
                         CodeSegment[i].Argument = (count + Int32.Parse(CodeSegment[i + count].Argument)).ToString();
@@ -716,8 +710,8 @@ namespace Zalnovel.Tools.Lisp.Optimizer
             while (i < CodeSegment.Count - 2)
                 if (CanMergeConcat(i))
                 {
-                    i++;
                     CodeSegment[i].Argument = StaticConcat(CodeSegment[i].Argument, CodeSegment[i + 1].Argument);
+                    i++;
                     RemoveInstruction(i);
                     CodeSegment[i].Argument = StaticDec(CodeSegment[i].Argument);
                     result = true;
@@ -799,7 +793,7 @@ namespace Zalnovel.Tools.Lisp.Optimizer
 
         bool HaveJumpTo(int index)
         {
-            for (var i = 0; i < CodeSegment.Count - 1; i++)
+            for (var i = 0; i < CodeSegment.Count; i++)
             {
                 if (IsJump(CodeSegment[i]))
                 {
@@ -1401,8 +1395,8 @@ namespace Zalnovel.Tools.Lisp.Optimizer
                 {
                     for (var x = (i + 2); x < CodeSegment.Count; x++)
                     {
-                        if (CodeSegment[x].Argument == CodeSegment[i].Argument && CodeSegment[x].Name == "pop") return false;
-                        if (CodeSegment[x].Argument == CodeSegment[i + 1].Argument && CodeSegment[x].Name == "pop") return false;
+                        if (CodeSegment[x].Argument == CodeSegment[i].Argument && (CodeSegment[x].Name == "pop" || CodeSegment[x].Name == "peek")) return false;
+                        if (CodeSegment[x].Argument == CodeSegment[i + 1].Argument && (CodeSegment[x].Name == "pop" || CodeSegment[x].Name == "peek")) return false;
                     }
                     for (var x = 0; x < i; x++) if (IsJump(CodeSegment[x])) return false;
                     return true;
@@ -1426,6 +1420,7 @@ namespace Zalnovel.Tools.Lisp.Optimizer
                     for (var x = (i + 3); x < CodeSegment.Count; x++)
                     {
                         if (CodeSegment[x].Argument == CodeSegment[i].Argument) return false;
+                        if (CodeSegment[x].Name == "jump" && CodeSegment[x].Argument.StartsWith("-")) return false;
                     }
                     return true;
                 }
@@ -1441,6 +1436,7 @@ namespace Zalnovel.Tools.Lisp.Optimizer
                 for (var x = (i + 1); x < CodeSegment.Count; x++)
                 {
                     if (CodeSegment[x].Argument == CodeSegment[i].Argument) return false;
+                    if (CodeSegment[x].Name == "jump" && CodeSegment[x].Argument.StartsWith("-")) return false;
                 }
                 return true;
             }
@@ -1488,8 +1484,8 @@ namespace Zalnovel.Tools.Lisp.Optimizer
                 CodeSegment[i + 1].Name == "pop" &&
                 CodeSegment[i + 2].Name == "push" &&
                 CodeSegment[i + 3].Name == "push" &&
-                CodeSegment[i].Argument == CodeSegment[i + 2].Argument &&
-                CodeSegment[i + 1].Argument == CodeSegment[i + 3].Argument)
+                CodeSegment[i].Argument == CodeSegment[i + 3].Argument &&
+                CodeSegment[i + 1].Argument == CodeSegment[i + 2].Argument)
             {
                 for (var x = (i + 4); x < CodeSegment.Count; x++)
                 {
@@ -1560,7 +1556,7 @@ namespace Zalnovel.Tools.Lisp.Optimizer
                 if (IsJump(CodeSegment[ci]))
                 {
                     var jmp = Int32.Parse(CodeSegment[ci].Argument);
-                    if (ci + jmp < i)
+                    if (ci + jmp <= i)
                     {
                         jmp++;
                         CodeSegment[ci].Argument = jmp.ToString();
