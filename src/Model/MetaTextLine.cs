@@ -398,9 +398,9 @@ namespace Zalnovel.Model
                     result += Key;
                 else result = result + Key + " : " + KeyValue;
                 newIdent = Key != "<root>" ? "  " : "";
+                result += Environment.NewLine;
             }
             else newIdent = "";
-            result += Environment.NewLine;
             if (KeyValue == "@nonutx")
             {
                 foreach (var t in FNodes)
@@ -423,7 +423,7 @@ namespace Zalnovel.Model
             {
                 int pos = CommentPosition;
                 string v = FValue;
-                if (pos > 0)
+                if (pos >= 0)
                     pos = v.IndexOf("|", pos, StringComparison.Ordinal);
                 if (pos < 0) pos = v.Length;
                 else pos = pos + 1;
@@ -522,7 +522,10 @@ namespace Zalnovel.Model
         {
             Clear();
             foreach (var i in list)
+            {
                 AddChild(i);
+                i.Parent = this;
+            }
         }
 
         public MetaTextLine AddNode(string p)

@@ -34,7 +34,7 @@ namespace Zalnovel.Model
                     if (r != null)
                         if (i.PropertyType == typeof(MetaTextLine))
                             i.SetValue(result, r);
-                        else i.SetValue(result, r.KeyValue);
+                        else i.SetValue(result, MetaTextTypeConverter.Convert(i.PropertyType, r.KeyValue));
                 }
             }
             return result;

@@ -36,6 +36,7 @@ namespace Zalnovel.Model {
         }
         if (IsMandatory != null) {
           reporter.RegisterMessage(MetaTextSelectionMode.Key, root.Nodes[Index], IsMandatory);
+          return null;
         }
       }
       if (IsMandatory != null) {

@@ -163,6 +163,9 @@ namespace Zalnovel.Parsing {
                 candidateIndentAmount++;
               }
             } while ((i + 1 < count) && candidateIndentAmount > beginIndentAmount);
+            if (candidateIndentAmount > beginIndentAmount) {
+              result.AddChild(new MetaTextLine(i, beginLine));
+            }
           }
           if (i > j && candidateIndentAmount <= beginIndentAmount) {
             i--;
@@ -251,12 +254,16 @@ namespace Zalnovel.Parsing {
           if (nonutx) {
             if (spacecounter > nonUtxIdentLevel) {
               currentNode.AddChild(new MetaTextLine(currentLine, source.Substring(lastPosition, currentPosition - lastPosition).TrimEnd()));
+              currentPosition++;
+              currentLine++;
+              lastPosition = currentPosition;
+              spacecounter = 0;
               continue;
             }
             nonutx = false;
           }
           if (error) {
-            reporter.RegisterMessage(Severity.Error, 0, currentPosition - 1, 1, "E0000007 Нарушение формата UniText (разрыв в теле скрипта. Инструкции далее исполняться не будут).");
+            reporter.RegisterMessage(Severity.Error, currentLine - 1, 0, 1, "E0000007 Нарушение формата UniText (разрыв в теле скрипта. Инструкции далее исполняться не будут).");
             error = false;
           }
           var keyValue = source.Substring(lastPosition, currentPosition - lastPosition).Trim();

@@ -11,7 +11,7 @@ namespace Zalnovel.Tests
     {
         static string RunOptimizer(string def, string asm)
         {
-            var dir = Directory.CreateTempSubdirectory("optimizer").FullName;
+            var dir = TestSetup.TempFolder();
             File.WriteAllText(Path.Combine(dir, "sys.def"), def);
             File.WriteAllText(Path.Combine(dir, "app.asm"), asm);
             var args = new[] { dir, Path.Combine(dir, "sys.def"), Path.Combine(dir, "app.asm") };

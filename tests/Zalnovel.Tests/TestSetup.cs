@@ -1,5 +1,11 @@
+using System;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text;
+using Xunit;
+
+// Some tests read what the library prints on the console.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Zalnovel.Tests
 {
@@ -10,6 +16,27 @@ namespace Zalnovel.Tests
         internal static void RegisterCodePages()
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
+        internal static string Console(Action action)
+        {
+            var old = System.Console.Out;
+            var output = new StringWriter();
+            System.Console.SetOut(output);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                System.Console.SetOut(old);
+            }
+            return output.ToString();
+        }
+
+        internal static string TempFolder()
+        {
+            return Directory.CreateTempSubdirectory("zalnovel").FullName;
         }
     }
 }

@@ -1,0 +1,2 @@
+Product : Demo
+  Version : 2
