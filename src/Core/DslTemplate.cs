@@ -97,7 +97,7 @@ namespace Zalnovel.Core
                 return false;
             if (key.Key == this.FDslString)
                 return true;
-            if (this.FIsVariardic || this.FIsClosure || this.FIsMethod || this.FIsMultiVariardic)
+            if (this.FIsVariardic || this.FIsClosure || this.FIsMethod || this.FIsMultiVariardic || this.FIsOperator)
             {
                 Match m = DslRegex.Match(key.Value.Trim());
                 if (m.Success)
@@ -148,7 +148,7 @@ namespace Zalnovel.Core
             if (x.StartsWith("@"))
                 return new Regex("(?<variable>.*)" + MakeDslRegexStr(x).Substring(1));
             var str = MakeDslRegexStr(x);
-            return new Regex('\b' + str + "|^" + str);
+            return new Regex("\\b" + str + "|^" + str);
         }
 
         private static string MakeDslRegexStr(string x)

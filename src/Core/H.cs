@@ -281,9 +281,9 @@ namespace Zalnovel.Core
                     if ( idx1 > 0 && idx2 > 0 )
                     {
                         var procd = proc.Substring( 0, idx1 ).Trim();
-                        var proca = proc.Substring( idx1 + 1, proc.Length - idx1 - 1 ).Trim();
+                        var proca = proc.Substring( idx1 + 1, proc.Length - idx1 - 2 ).Trim();
                         var scrd = scr.Substring( 0, idx2 ).Trim();
-                        var scra = scr.Substring( idx2 + 1, scr.Length - idx2 - 1 ).Trim();
+                        var scra = scr.Substring( idx2 + 1, scr.Length - idx2 - 2 ).Trim();
                         var procargs = ParseInstructions( proca );
                         var scrargs = ParseInstructions( scra );
                         if ( MatchString( ref arguments, procd, scrd ) )

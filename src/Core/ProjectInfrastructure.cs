@@ -104,7 +104,7 @@ namespace Zalnovel.Core
             else
             {
                 goal = "";
-                name = path.Substring(ofs);
+                name = path.Substring(ofs + 1);
             }
         }
     }

@@ -34,7 +34,7 @@ namespace Zalnovel.Refactoring
             var length = Line.Value.Length;
             Line.KeyValue = Value;
             controller.ReplaceText(0, length, index, Line.Value);
-            controller.SetCursorTo(6, index);
+            controller.SetCursorTo(index, 6);
         }
     }
 }

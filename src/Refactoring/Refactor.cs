@@ -331,8 +331,8 @@ namespace Zalnovel.Refactoring
         /// <summary>
         /// Children are handled first: each value is substituted and its subtree is processed
         /// recursively. Keys are collected so that nodes are removed and re-added only after the
-        /// loop over body.Nodes ends. A key that changes is re-added with the new key and its old
-        /// value. Under a body whose value is "Set", an unchanged key that is itself an argument
+        /// loop over body.Nodes ends. A key that changes is re-added with the new key, its old
+        /// value and its children. Under a body whose value is "Set", an unchanged key that is itself an argument
         /// name is replaced by that argument: key "x" with {x: "count"} becomes "count".
         /// </summary>
         public static void UpdateProcedureBody(MetaTextLine body, Dictionary<string, string> arguments)
@@ -355,7 +355,7 @@ namespace Zalnovel.Refactoring
                     // update node key
                     var removed = body.QueryNode(nodeKey);
                     body.RemoveNode(removed);
-                    body.AddChildren(updatedKey, removed.KeyValue);
+                    body.AddChildren(updatedKey, removed.KeyValue).SetChildren(removed.Nodes);
                 }
                 else
                 {
@@ -364,7 +364,7 @@ namespace Zalnovel.Refactoring
                         // update set value
                         var removed = body.QueryNode(nodeKey);
                         body.RemoveNode(removed);
-                        body.AddChildren(arguments[nodeKey], removed.KeyValue);
+                        body.AddChildren(arguments[nodeKey], removed.KeyValue).SetChildren(removed.Nodes);
                     }
                 }
             }

@@ -10,7 +10,6 @@ using Zalnovel.Meta;
 using Zalnovel.Model;
 using Zalnovel.Parsing;
 using Zalnovel.Refactoring;
-using Assert = Xunit.Assert;
 
 namespace Zalnovel.Tests
 {

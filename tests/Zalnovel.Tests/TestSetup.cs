@@ -1,3 +1,4 @@
+global using Assert = Xunit.Assert;
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
