@@ -39,7 +39,7 @@ namespace Zalnovel.Parsing {
           while (current < border) {
             TokenBundle bundle = options.MatchBundle(source, current, activeBundle.Priority);
             if (bundle != null) {
-              Tuple<string, int> tuple = Parser.SelectBalancedToken(source, current, border, options, bundle);
+              Tuple<string, int> tuple = Parser.SelectBalancedToken(source, current + 1, border, options, bundle);
               current = tuple.Item2;
             }
             else if (Parser.CheckTokenInPosition(source, ref current, activeBundle.OpeningToken))
@@ -58,7 +58,7 @@ namespace Zalnovel.Parsing {
           while (current < border) {
             TokenBundle bundle = options.MatchBundle(source, current, activeBundle.Priority);
             if (bundle != null) {
-              Tuple<string, int> tuple = Parser.SelectBalancedToken(source, current, border, options, bundle);
+              Tuple<string, int> tuple = Parser.SelectBalancedToken(source, current + 1, border, options, bundle);
               current = tuple.Item2;
             }
             else if (Parser.CheckTokenInPosition(source, ref current, activeBundle.MaskToken) == false)
@@ -72,6 +72,8 @@ namespace Zalnovel.Parsing {
               else {
                 current++;
               }
+            else
+              current++;
           }
         }
       }
@@ -88,6 +90,8 @@ namespace Zalnovel.Parsing {
                 break;
               current++;
             }
+            else
+              current++;
           }
         }
       }

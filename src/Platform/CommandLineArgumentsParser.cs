@@ -226,7 +226,7 @@ namespace Zalnovel.Platform
                 else
                 {
                     Console.WriteLine(PrettyPrint("<" + propname + ">", width) + " - опциональная настройка, " + attribute.Documentation);
-                    Console.WriteLine(PrettyPrint("", width) + "   значение по-умолчанию:" + attribute.Documentation);
+                    Console.WriteLine(PrettyPrint("", width) + "   значение по-умолчанию:" + attribute.DefaultValue);
                 }
             }
             else if (attribute.IsMandatory)
@@ -236,7 +236,7 @@ namespace Zalnovel.Platform
             else
             {
                 Console.WriteLine(PrettyPrint("<" + MakeValueName(attribute.OptionName) + ">", width) + " - опциональная настройка, " + attribute.Documentation);
-                Console.WriteLine(PrettyPrint("", width) + "   значение по-умолчанию:" + attribute.Documentation);
+                Console.WriteLine(PrettyPrint("", width) + "   значение по-умолчанию:" + attribute.DefaultValue);
             }
         }
 

@@ -38,7 +38,7 @@ namespace Zalnovel.Platform {
                 result = Encoding.Unicode;//UTF-16LE
             }
             else if (bytes[0] == 0 && bytes[1] == 0 && bytes[2] == 0xfe && bytes[3] == 0xff)
-                result = Encoding.UTF32;
+                result = new UTF32Encoding(true, true);
             else if (bytes[0] == 0x2b && bytes[1] == 0x2f && bytes[2] == 0x76)
                 result = Encoding.UTF7;
             reader.Close();

@@ -69,7 +69,7 @@ namespace Zalnovel.Platform {
             if (copySubDirs) {
                 foreach (DirectoryInfo subdir in dirs) {
                     string temppath = Path.Combine(destDirName, subdir.Name);
-                    DirectoryCopy(subdir.FullName, temppath, true, false);
+                    DirectoryCopy(subdir.FullName, temppath, true, overwrite);
                 }
             }
         }

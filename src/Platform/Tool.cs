@@ -18,7 +18,7 @@ namespace Zalnovel.Platform
             p.StartInfo.Arguments = arguments;
             p.StartInfo.FileName = executable;
 
-            if (p.Start()) { while (!p.HasExited) Console.Write(p.StandardOutput.ReadToEnd()); }
+            if (p.Start()) { Console.Write(p.StandardOutput.ReadToEnd()); }
             p.WaitForExit();
         }
     }
