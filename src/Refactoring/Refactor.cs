@@ -332,8 +332,9 @@ namespace Zalnovel.Refactoring
         /// Children are handled first: each value is substituted and its subtree is processed
         /// recursively. Keys are collected so that nodes are removed and re-added only after the
         /// loop over body.Nodes ends. A key that changes is re-added with the new key, its old
-        /// value and its children. Under a body whose value is "Set", an unchanged key that is itself an argument
-        /// name is replaced by that argument: key "x" with {x: "count"} becomes "count".
+        /// value and its children. Under a body whose value is "Set", an unchanged key that is
+        /// itself an argument name is replaced by that argument: key "x" with {x: "count"} becomes
+        /// "count".
         /// </summary>
         public static void UpdateProcedureBody(MetaTextLine body, Dictionary<string, string> arguments)
         {
