@@ -182,9 +182,9 @@ namespace Zalnovel.Tests
             Assert.Equal(("/", "a"), (Os.Separator, Os.Executable));
             var regex = RegexConstructor.Create(new List<string> { "go to", "x-ray" });
             Assert.Equal("go to", regex.Match("we go to x-ray").Value);
-            Assert.False(regex.IsMatch("goto"));
+            Assert.DoesNotMatch(regex, "goto");
             Assert.Null(RegexConstructor.Create(new List<string>()));
-            Assert.True(RegexConstructor.Create(new Dictionary<string, int> { { "x-ray", 1 } }.Keys).IsMatch("an x-ray"));
+            Assert.Matches(RegexConstructor.Create(new Dictionary<string, int> { { "x-ray", 1 } }.Keys), "an x-ray");
             Assert.Equal(2, "hello".FindFirstOf('o', 'l'));
             Assert.True(Zalnovel.Platform.Math.IsOdd(-3));
             Assert.True(Zalnovel.Platform.Math.IsNumber("123"));
