@@ -676,7 +676,6 @@ namespace Zalnovel.Tools.Lisp.Optimizer
                     var count = Int32.Parse(CodeSegment[i].Argument);
                     if (CodeSegment[i + count].Name == "jump")
                     {
-                        CodeSegment[i].Name = CodeSegment[i + count].Name;
                         CodeSegment[i].Argument = (count + Int32.Parse(CodeSegment[i + count].Argument)).ToString();
                     }
                 }
