@@ -63,6 +63,19 @@ namespace Zalnovel.Tests
             Assert.Equal(new byte[] { 5, 7, 6, 1, (byte)'h', (byte)'i', 0 }, data.Take(7).ToArray());
         }
 
+        [Fact]
+        public void ProgramInlinesMessagesSkipsUnusedPrivatesAndReportsErrors()
+        {
+            string dir = null;
+            var output = TestSetup.Console(() => dir = RunOptimizer("",
+                "function App.Main\ncall\tApp.Hello\nreturn\nprivate function App.Hello\nmessage\t5\nreturn\n" +
+                "private function App.Bad\njump\tl9\nreturn\n"));
+
+            Assert.Contains("[FATAL] Ошибка ассемблирования App.Bad", output);
+            Assert.Contains("message\t5", File.ReadAllText(Path.Combine(dir, "App.Main.hasm")));
+            Assert.Equal("App.Main : 0\n", File.ReadAllText(Path.Combine(dir, "code.def")));
+        }
+
         [Theory]
         [InlineData("lds \"a\"; lds \"b\"; add 2; return", "lds \"ab\"; add 1; return")]
         [InlineData("lds \"a\"; lds \"b\"; lds \"c\"; add 3; return", "lds \"abc\"; add 1; return")]
