@@ -50,14 +50,14 @@ namespace Zalnovel.Tests
         [InlineData("a : 1\n  b : 2\n c : 3\n", "Error 2 0 1 E0000001 Нарушение формата UniText (нечетный отступ).")]
         public void BadIndentIsReportedWithQuickFixIdent(string text, string expected)
         {
-            foreach (var input in new object[] { text, text.TrimEnd('\n').Split('\n') })
-            {
-                var stream = new RecordingStream();
-                if (input is string s) MetaTextParser.Parse(s, stream);
-                else MetaTextParser.Parse((string[])input, stream);
-                Assert.Equal(new[] { expected }, stream.Records);
-                Assert.IsType<QuickFixIdent>(Assert.Single(stream.Fixes));
-            }
+            var fromText = new RecordingStream();
+            MetaTextParser.Parse(text, fromText);
+            var fromList = new RecordingStream();
+            MetaTextParser.Parse(text.TrimEnd('\n').Split('\n'), fromList);
+            Assert.Equal(new[] { expected }, fromText.Records);
+            Assert.Equal(fromText.Records, fromList.Records);
+            Assert.IsType<QuickFixIdent>(Assert.Single(fromText.Fixes));
+            Assert.IsType<QuickFixIdent>(Assert.Single(fromList.Fixes));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 using Zalnovel.Tools.Lisp.Optimizer;
 
@@ -22,7 +23,7 @@ namespace Zalnovel.Tests
         // "lds 1; l1:; jump l1" stands for the lines "lds<TAB>1", "l1:", "jump<TAB>l1".
         static Function Optimized(string asm)
         {
-            var lines = ("function F; " + asm).Split("; ").Select(l => l.StartsWith("function") || l.IndexOf(' ') < 0 ? l : l.Remove(l.IndexOf(' '), 1).Insert(l.IndexOf(' '), "\t")).ToList();
+            var lines = ("function F; " + asm).Split("; ").Select(l => new Regex(" ").Replace(l, "\t", 1)).ToList();
             int index = 0;
             var function = new Function();
             function.Load(lines, ref index);
