@@ -17,6 +17,11 @@ namespace Zalnovel.Examples
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             var reporter = new ConsoleLoggingStream { FileName = args[0] };
             MetaTextLine root = MetaTextParser.ParseFile(args[0], reporter);
+            if (root == null)
+            {
+                Console.WriteLine($"Cannot read {args[0]}");
+                return;
+            }
             MetaTextParser.ValidateKeyNames(root, reporter);
             Console.Write(root.Serialize());
         }

@@ -39,7 +39,6 @@ namespace Zalnovel.Core
         {
             get
             {
-                this.FDslString = this.FBody.QueryNode("DSL").KeyValue;
                 if (this.FDslString.EndsWith("..."))
                 {
                     return this.FDslString.Substring(0, this.FDslString.Length - 3).Trim();
@@ -281,7 +280,7 @@ namespace Zalnovel.Core
                         else
                         {
                             MetaTextLine v = key.Clone();
-                            v.KeyValue = FParam;
+                            v.Value = FParam.Trim();
                             MetaTextLine FNewContent = new MetaTextLine(0, "");
                                 FNewContent.AddChildren(v);
                             InjectSection(n.Key, FTemplate, FNewContent, injections);

@@ -19,25 +19,25 @@ namespace Zalnovel.Diagnostics
             switch (s)
             {
                 case Severity.Regular:
-                    FOutput.Write($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.ffffff} [M] {message}\n");
+                    FOutput.Write($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.ffffff} [M] {message}\n");
                     break;
                 case Severity.Warning:
-                    FOutput.Write($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.ffffff} [W] {message}\n");
+                    FOutput.Write($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.ffffff} [W] {message}\n");
                     break;
                 case Severity.Error:
-                    FOutput.Write($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.ffffff} [E] {message}\n");
+                    FOutput.Write($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.ffffff} [E] {message}\n");
                     break;
                 case Severity.Fatal:
-                    FOutput.Write($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.ffffff} [F] {message}\n");
+                    FOutput.Write($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.ffffff} [F] {message}\n");
                     break;
                 case Severity.Debug:
-                    FOutput.Write($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.ffffff} [D] {message}\n");
+                    FOutput.Write($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.ffffff} [D] {message}\n");
                     break;
                 case Severity.Suggestion:
-                    FOutput.Write($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.ffffff} [S] {message}\n");
+                    FOutput.Write($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.ffffff} [S] {message}\n");
                     break;
                 default:
-                    FOutput.Write($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.ffffff} [?] {message}\n");
+                    FOutput.Write($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.ffffff} [?] {message}\n");
                     break;
             }
             FOutput.Flush();

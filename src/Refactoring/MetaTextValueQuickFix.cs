@@ -22,7 +22,7 @@ namespace Zalnovel.Refactoring
             // Scans from just after the divider to the first ';' or '|' or the end of the line. In
             // "Name: old ; x" with the divider at 4, kp stops at 10. That span becomes ": " plus
             // the new value, or is cleared when newVal is null or empty.
-            var kp = keyValue + 1;
+            var kp = System.Math.Min(keyValue + 1, text.Length);
             while (kp < text.Length && text[kp] != ';' && text[kp] != '|') kp++;
             if (string.IsNullOrEmpty(newVal)) controller.ReplaceText(keyValue, kp, lineIndex, "");
             else controller.ReplaceText(keyValue, kp, lineIndex, ": " + newVal);

@@ -51,6 +51,18 @@ namespace Zalnovel.Tests
         }
 
         [Fact]
+        public void ClosureTemplateTakesItsBodyFromTheLine()
+        {
+            var dsl = Template("DSL : Every *\n  Body : closure\nFormat : <n> sec\nTemplate\n  Timer : <n>\n    [[Body]]\n");
+            var line = MetaTextParser.Parse("Main\n  Every 5 sec, Send : <Tick>\n", null).Select("Main\\Every 5 sec, Send");
+            Assert.Equal("Every", dsl.DslString);
+            Assert.True(dsl.IsApplicable(line, NoTypes));
+            dsl.Transform(line, null);
+            Assert.Equal("Timer : 5", line.Value.Trim());
+            Assert.Equal("Send : <Tick>", Assert.Single(line.Nodes).Value.Trim());
+        }
+
+        [Fact]
         public void OperatorTemplateApplies()
         {
             var dsl = Template("DSL : @ --\nTemplate\n  Set\n    @ : <Dec: @>\n");
@@ -124,6 +136,11 @@ namespace Zalnovel.Tests
             new QuickFixIdent(root.Nodes[0]).Run(document);
             QuickFixFactory<QuickFixDeleteLine>.Instance.Create(root.Nodes[0]).Run(document);
             Assert.Equal(new[] { "b : 20; note", "c : 30" }, document.Lines);
+
+            var flag = MetaTextParser.Parse(new[] { "Options", "  Flag" }, null).Select("Options\\Flag");
+            var flags = new TextDocument("Options", "  Flag");
+            new ChangeKeyValueQuickFix("change", "on", flag).Run(flags);
+            Assert.Equal("  Flag: on", flags.Lines[1]);
         }
 
         [Fact]
