@@ -1416,12 +1416,7 @@ namespace Zalnovel.Tools.Lisp.Optimizer
                     && CodeSegment[i + 2].Argument.StartsWith("#")
                     && ThereIsNoJumpTo(i + 1) && ThereIsNoJumpTo(i + 2))
                 {
-                    for (var x = (i + 3); x < CodeSegment.Count; x++)
-                    {
-                        if (CodeSegment[x].Argument == CodeSegment[i].Argument) return false;
-                        if (CodeSegment[x].Name == "jump" && CodeSegment[x].Argument.StartsWith("-")) return false;
-                    }
-                    return true;
+                    return NotUsedFurther(CodeSegment, CodeSegment[i].Argument, i + 3);
                 }
             }
 
@@ -1432,12 +1427,7 @@ namespace Zalnovel.Tools.Lisp.Optimizer
         {
             if (CodeSegment[i].Name == "peek" && CodeSegment[i].Argument.StartsWith("$"))
             {
-                for (var x = (i + 1); x < CodeSegment.Count; x++)
-                {
-                    if (CodeSegment[x].Argument == CodeSegment[i].Argument) return false;
-                    if (CodeSegment[x].Name == "jump" && CodeSegment[x].Argument.StartsWith("-")) return false;
-                }
-                return true;
+                return NotUsedFurther(CodeSegment, CodeSegment[i].Argument, i + 1);
             }
             if (CodeSegment[i].Name == "peek" && CodeSegment[i + 1].Name == "peek" &&
                 CodeSegment[i].Argument == CodeSegment[i + 1].Argument)
