@@ -114,6 +114,15 @@ namespace Zalnovel.Tests
         }
 
         [Theory]
+        // a - (b - c) is not a - b - c
+        [InlineData("push #01; push #02; push #03; sub 2; sub 2; call Print; return", "push #01; push #02; push #03; sub 2; sub 2; call Print; return")]
+        [InlineData("push #01; push #02; push #03; add 2; add 2; call Print; return", "push #01; push #02; push #03; add 3; call Print; return")]
+        public void OnlyAddsAndMultipliesAreMerged(string asm, string expected)
+        {
+            Assert.Equal(expected, Listing(asm));
+        }
+
+        [Theory]
         [InlineData("lds 5; pop $00; push $00; pop #01; lds 7; pop $00; push $00; call Print; push $00; return",
             "lds 5; peek $00; pop #01; lds 7; peek $00; call Print; push $00; return")]
         [InlineData("local 1; call Foo; pop $00; push $00; pop #01; call Bar; peek #01; push $00; call Print; return",
@@ -132,6 +141,11 @@ namespace Zalnovel.Tests
             "local 1; lds 0; pop $00; push $00; lds 1; add 2; peek $00; mov #01,$00; call Print; jump -6; return")]
         [InlineData("local 1; lds 0; pop $00; l1:; push $00; call Print; push $00; lds 1; add 2; pop $00; push $00; pop #01; jump l1; return",
             "local 1; lds 0; pop $00; push $00; call Print; push $00; lds 1; add 2; peek $00; pop #01; jump -7; return")]
+        // the loop ends in a conditional jump
+        [InlineData("local 1; lds 0; pop $00; l1:; push $00; lds 1; add 2; pop $00; push $00; call Print; call More; njump l1; return",
+            "local 1; lds 0; pop $00; push $00; lds 1; add 2; peek $00; call Print; call More; njump -6; return")]
+        [InlineData("local 1; lds 0; pop $00; l1:; push $00; lds 1; add 2; pop $00; push $00; pop #01; call More; njump l1; return",
+            "local 1; lds 0; pop $00; push $00; lds 1; add 2; peek $00; pop #01; call More; njump -6; return")]
         public void RegisterCarriedRoundLoopIsKept(string asm, string expected)
         {
             Assert.Equal(expected, Listing(asm));

@@ -352,6 +352,9 @@ namespace Zalnovel.Tools.Lisp.Optimizer
                             CodeSegment[i].Argument = "1";
                             break;
                         case "ToByte":
+                            CodeSegment[i].Name = "touint8";
+                            CodeSegment[i].Argument = "1";
+                            break;
                         case "ToInt8":
                             CodeSegment[i].Name = "toint8";
                             CodeSegment[i].Argument = "1";
@@ -593,7 +596,7 @@ namespace Zalnovel.Tools.Lisp.Optimizer
         {
             for (var i = start; i < CodeSegment.Count; i++)
             {
-                if (CodeSegment[i].Name == "jump" && CodeSegment[i].Argument.StartsWith("-")) return false;
+                if (IsJump(CodeSegment[i]) && CodeSegment[i].Argument.StartsWith("-")) return false;
                 if (CodeSegment[i].Argument == argument)
                 {
                     switch (CodeSegment[i].Name)
@@ -922,7 +925,7 @@ namespace Zalnovel.Tools.Lisp.Optimizer
                 if (codeSegment[i].Argument == pattern)
                     return false;
 
-                if (codeSegment[i].Name == "jump" && codeSegment[i].Argument.StartsWith("-"))
+                if (IsJump(codeSegment[i]) && codeSegment[i].Argument.StartsWith("-"))
                     return false;
             }
             return true;
@@ -965,7 +968,6 @@ namespace Zalnovel.Tools.Lisp.Optimizer
         {
             if (CodeSegment[i].Name == "add" && CodeSegment[i + 1].Name == "add") return true;
             if (CodeSegment[i].Name == "mul" && CodeSegment[i + 1].Name == "mul") return true;
-            if (CodeSegment[i].Name == "sub" && CodeSegment[i + 1].Name == "sub") return true;
             return false;
         }
 
