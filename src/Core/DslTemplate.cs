@@ -153,7 +153,7 @@ namespace Zalnovel.Core
         private static string MakeDslRegexStr(string x)
         {
             int index = x.IndexOf("$", StringComparison.Ordinal);
-            if (index > 0)
+            if (index >= 0)
                 return MakeRegexStr(x.Substring(0, index)) + "(?<obj>.*)" + MakeDslRegexStr(x.Substring(index + 1));
             else
             {

@@ -56,7 +56,7 @@ namespace Zalnovel.Core
                         case '4':
                             return 0x13;
                         case 'n':
-                            return 0x10;
+                            return 0x0A;
                         case 't':
                             return 0x09;
                     }

@@ -111,7 +111,7 @@ namespace Zalnovel.Core
             var items = data.Split(',');
             foreach (var item in items)
             {
-                if (!MetaText.IsIntegerOrHex(item))
+                if (!MetaText.IsIntegerOrHex(item.Trim()))
                     return false;
             }
             return true;

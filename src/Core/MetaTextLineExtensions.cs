@@ -77,7 +77,7 @@ namespace Zalnovel.Core
                     // проверяем, что timeout положителен или является выражением в формате <variable>
                     if ( !timeout.StartsWith( "<" ) || !timeout.EndsWith( ">" ) )
                     {
-                        if ( !int.TryParse( timeout, out var timeoutValue ) )
+                        if ( !int.TryParse( timeout, out var timeoutValue ) || timeoutValue <= 0 )
                             return false;
                     }
                 }

@@ -34,7 +34,7 @@ namespace Zalnovel.Model
         private void RenameKey(string oldKey, string newKey, MetaTextLine l)
         {
             NodesIndex.Remove(oldKey);
-            NodesIndex.Add(newKey, l);
+            NodesIndex[newKey] = l;
         }
 
         #region Ctors
@@ -516,6 +516,7 @@ namespace Zalnovel.Model
             FNodes.Insert(p, l);
             if (NodesIndex != null && !NodesIndex.ContainsKey(l.Key))
                 NodesIndex.Add(l.Key, l);
+            l.Parent = this;
         }
 
         public void SetChildren(IEnumerable<MetaTextLine> list)

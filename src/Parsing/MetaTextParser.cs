@@ -45,7 +45,8 @@ namespace Zalnovel.Parsing {
         }
         return new MetaTextLine(0, "");
       }
-      catch {
+      catch (Exception e) {
+        reporter.RegisterMessage(Severity.Error, e.Message);
         return null;
       }
     }
@@ -60,7 +61,8 @@ namespace Zalnovel.Parsing {
         }
         return new MetaTextLine(0, "");
       }
-      catch {
+      catch (Exception e) {
+        reporter.RegisterMessage(Severity.Error, e.Message);
         return null;
       }
     }

@@ -33,7 +33,7 @@ namespace Zalnovel.Parsing {
 
     internal TokenBundle MatchBundle(string source, int start) {
       foreach (TokenBundle bundle in Bundles) {
-        if (source.Substring(start, bundle.OpeningToken.Length) == bundle.OpeningToken) {
+        if (string.CompareOrdinal(source, start, bundle.OpeningToken, 0, bundle.OpeningToken.Length) == 0) {
           return bundle;
         }
       }
@@ -42,7 +42,7 @@ namespace Zalnovel.Parsing {
 
     internal TokenBundle MatchBundle(string source, int start, int priority) {
       foreach (TokenBundle bundle in Bundles) {
-        if (bundle.Priority > priority && source.Substring(start, bundle.OpeningToken.Length) == bundle.OpeningToken) {
+        if (bundle.Priority > priority && string.CompareOrdinal(source, start, bundle.OpeningToken, 0, bundle.OpeningToken.Length) == 0) {
           return bundle;
         }
       }

@@ -28,26 +28,29 @@ namespace Zalnovel.Parsing {
 
     public static Tuple<string, int> SelectBalancedToken(string source, int start, int border, BalancedSelectorOptions options) {
       TokenBundle activeBundle = options.MatchBundle(source, start);
-      return activeBundle != null ? SelectBalancedToken(source, start + 1, border, options, activeBundle) : new Tuple<string, int>("", start);
+      return activeBundle != null ? SelectBalancedToken(source, start + activeBundle.OpeningToken.Length, border, options, activeBundle) : new Tuple<string, int>("", start);
     }
 
     public static Tuple<string, int> SelectBalancedToken(string source, int start, int border, BalancedSelectorOptions options, TokenBundle activeBundle) {
       int current = start;
+      int tail = 0; // длина найденного закрывающего токена
       if (activeBundle.StackAllowed) { //Используем стек токенов
         int i = 1;
         if (String.IsNullOrEmpty(activeBundle.MaskToken)) {
           while (current < border) {
             TokenBundle bundle = options.MatchBundle(source, current, activeBundle.Priority);
             if (bundle != null) {
-              Tuple<string, int> tuple = Parser.SelectBalancedToken(source, current + 1, border, options, bundle);
+              Tuple<string, int> tuple = Parser.SelectBalancedToken(source, current + bundle.OpeningToken.Length, border, options, bundle);
               current = tuple.Item2;
             }
             else if (Parser.CheckTokenInPosition(source, ref current, activeBundle.OpeningToken))
               i++;
             else if (Parser.CheckTokenInPosition(source, ref current, activeBundle.ClosingToken)) {
               i--;
-              if (i == 0)
+              if (i == 0) {
+                tail = activeBundle.ClosingToken.Length;
                 break;
+              }
             }
             else {
               current++;
@@ -58,7 +61,7 @@ namespace Zalnovel.Parsing {
           while (current < border) {
             TokenBundle bundle = options.MatchBundle(source, current, activeBundle.Priority);
             if (bundle != null) {
-              Tuple<string, int> tuple = Parser.SelectBalancedToken(source, current + 1, border, options, bundle);
+              Tuple<string, int> tuple = Parser.SelectBalancedToken(source, current + bundle.OpeningToken.Length, border, options, bundle);
               current = tuple.Item2;
             }
             else if (Parser.CheckTokenInPosition(source, ref current, activeBundle.MaskToken) == false)
@@ -66,8 +69,10 @@ namespace Zalnovel.Parsing {
                 i++;
               else if (Parser.CheckTokenInPosition(source, ref current, activeBundle.ClosingToken)) {
                 i--;
-                if (i == 0)
+                if (i == 0) {
+                  tail = activeBundle.ClosingToken.Length;
                   break;
+                }
               }
               else {
                 current++;
@@ -79,15 +84,21 @@ namespace Zalnovel.Parsing {
       }
       else { //Стек токенов не поддерживается
         if (string.IsNullOrEmpty(activeBundle.MaskToken)) {
-          for (; current < border && CheckTokenInPosition(source, ref current, activeBundle.ClosingToken) == false; current++) {
+          for (; current < border; current++) {
+            if (CheckTokenInPosition(source, ref current, activeBundle.ClosingToken)) {
+              tail = activeBundle.ClosingToken.Length;
+              break;
+            }
           }
         }
         else {
           while (current < border) {
             // Если есть маска и она не срабатывает, ещем закрывающий токен
             if (CheckTokenInPosition(source, ref current, activeBundle.MaskToken) == false) {
-              if (CheckTokenInPosition(source, ref current, activeBundle.ClosingToken))
+              if (CheckTokenInPosition(source, ref current, activeBundle.ClosingToken)) {
+                tail = activeBundle.ClosingToken.Length;
                 break;
+              }
               current++;
             }
             else
@@ -95,7 +106,7 @@ namespace Zalnovel.Parsing {
           }
         }
       }
-      return new Tuple<string, int>(source.Substring(start, current - start - 1), current);
+      return new Tuple<string, int>(source.Substring(start, Math.Min(current - tail, border) - start), current);
     } // /SelectBalancedToken
 
     /// <summary>

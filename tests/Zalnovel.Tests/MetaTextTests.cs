@@ -151,6 +151,19 @@ namespace Zalnovel.Tests
         }
 
         [Fact]
+        public void InsertedNodeAndRenamedDuplicateKeepTheIndex()
+        {
+            var root = MetaTextParser.Parse("a : 1\nb : 2\n", null);
+            var inserted = new MetaTextLine(0, "c : 3");
+            root.Insert(0, inserted);
+            inserted.Key = "d";
+            Assert.Same(inserted, root.QueryNode("d"));
+            Assert.Equal("a : 1", inserted.GetNext().Value);
+            root.QueryNode("b").Value = "a : 4";
+            Assert.Equal("4", root.QueryNode("a").KeyValue);
+        }
+
+        [Fact]
         public void TypedLoadingFillsShippedDescriptors()
         {
             var file = Path.Combine(TestSetup.TempFolder(), "product.mt");

@@ -71,6 +71,17 @@ namespace Zalnovel.Tests
         }
 
         [Fact]
+        public void TokenTextEndsAtTheClosingTokenOrTheBorder()
+        {
+            var comments = new BalancedSelectorOptions(Bundles.BracketsBundle);
+            comments.AddBundle(new TokenBundle("/*", "*/", "", false, 1));
+            Assert.Equal(Tuple.Create("abc", 4), Parser.SelectBalancedToken("(abc", 0, 4, comments));
+            Assert.Equal(Tuple.Create("", 2), Parser.SelectBalancedToken("x(", 1, 2, comments));
+            Assert.Equal(Tuple.Create(" x ", 7), Parser.SelectBalancedToken("/* x */ y", 0, 9, comments));
+            Assert.Equal(Tuple.Create("a /*/ ) */ b", 14), Parser.SelectBalancedToken("(a /*/ ) */ b) c", 0, 16, comments));
+        }
+
+        [Fact]
         public void CommandLineSettingsAreParsedAndDocumented()
         {
             var settings = CommandLineArgumentsParser.ParseArguments<Settings>(new[] { "in.txt", "Mode", "fast" });

@@ -153,6 +153,7 @@ namespace Zalnovel.Tests
             Assert.Equal(2, H.FindArrow("a -> b"));
             Assert.Equal(-1, H.FindArrow("<a -> b>"));
             Assert.Equal(65, H.UnpackChar("'A'"));
+            Assert.Equal(10, H.UnpackChar("'\\n'"));
             Assert.True(HNext.IsConstant("5"));
             Assert.False(HNext.IsConstant("$1"));
             Assert.Equal("\"x\"", HNext.MessageParamToAsm("x"));
@@ -178,6 +179,7 @@ namespace Zalnovel.Tests
 
             Assert.Equal(new[] { "1", "\"x\"" }, MetaText.ParseArray("{1, \"x\"}"));
             Assert.Equal("0102FF", MetaText.ConvertArrayToHexString("{1,2,255}"));
+            Assert.True(MetaText.IsByteVector("{0x01, 0x02}"));
             Assert.True(MetaText.IsVariable("<x>"));
             Assert.Equal("hi", MetaText.UnwindString("\"hi\""));
             var data = new List<byte>();
