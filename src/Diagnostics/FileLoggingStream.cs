@@ -5,13 +5,18 @@ using Zalnovel.Meta;
 
 namespace Zalnovel.Diagnostics
 {
-    public class FileLoggingStream : ILoggingStream
+    public class FileLoggingStream : ILoggingStream, IDisposable
     {
         private readonly StreamWriter FOutput;
 
         public FileLoggingStream(string source)
         {
             FOutput = new StreamWriter(File.Open(source, FileMode.Append, FileAccess.Write, FileShare.Read), Encoding.GetEncoding(1251));
+        }
+
+        public void Dispose()
+        {
+            FOutput.Dispose();
         }
 
         public void RegisterMessage(Severity s, string message)

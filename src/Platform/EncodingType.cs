@@ -10,10 +10,9 @@ using System.IO;
 namespace Zalnovel.Platform {
     public class EncodingType {
         public static Encoding GetType(string fileName) {
-            var fs = new FileStream(fileName, FileMode.Open, FileAccess.Read);
-            Encoding result = EncodingType.GetType(fs);
-            fs.Close();
-            return result;
+            using (var fs = new FileStream(fileName, FileMode.Open, FileAccess.Read)) {
+                return EncodingType.GetType(fs);
+            }
         }
 
         public static Encoding GetType(FileStream fs) {
@@ -29,15 +28,15 @@ namespace Zalnovel.Platform {
             {
                 result = Encoding.UTF8;
             }
-            else if (bytes[0] == 0xfe && bytes[1] == 0xff && bytes[2] == 0)
+            else if (bytes.Length > 2 && bytes[0] == 0xfe && bytes[1] == 0xff && bytes[2] == 0)
             {
                 result = Encoding.BigEndianUnicode;//UTF-16BE
             }
-            else if (bytes[0] == 0xff && bytes[1] == 0xfe && bytes[2] == 0x41)
+            else if (bytes.Length > 2 && bytes[0] == 0xff && bytes[1] == 0xfe && bytes[2] == 0x41)
             {
                 result = Encoding.Unicode;//UTF-16LE
             }
-            else if (bytes[0] == 0 && bytes[1] == 0 && bytes[2] == 0xfe && bytes[3] == 0xff)
+            else if (bytes.Length > 3 && bytes[0] == 0 && bytes[1] == 0 && bytes[2] == 0xfe && bytes[3] == 0xff)
                 result = new UTF32Encoding(true, true);
             else if (bytes[0] == 0x2b && bytes[1] == 0x2f && bytes[2] == 0x76)
                 result = Encoding.UTF7;

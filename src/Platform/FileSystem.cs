@@ -85,8 +85,7 @@ namespace Zalnovel.Platform {
         }
 
         /// <summary>
-        /// Missing files compare as unequal. Each file is first read whole by EncodingType.GetType,
-        /// and the reader's encoding does not affect Read into a byte array.
+        /// Missing files compare as unequal. The files are read as bytes, whatever their encoding.
         /// </summary>
         public static bool FilesEqual(FileInfo file1, FileInfo file2, int bufferSize = 1024 * 8) {
             if (!file1.Exists || !file2.Exists)
@@ -95,8 +94,8 @@ namespace Zalnovel.Platform {
             byte[] buffer1 = new byte[bufferSize];
             byte[] buffer2 = new byte[bufferSize];
 
-            using (BinaryReader reader1 = new BinaryReader(file1.Open(FileMode.Open, FileAccess.Read, FileShare.Read), EncodingType.GetType(file1.FullName))) {
-                using (BinaryReader reader2 = new BinaryReader(file2.Open(FileMode.Open, FileAccess.Read, FileShare.Read), EncodingType.GetType(file2.FullName))) {
+            using (BinaryReader reader1 = new BinaryReader(file1.Open(FileMode.Open, FileAccess.Read, FileShare.Read))) {
+                using (BinaryReader reader2 = new BinaryReader(file2.Open(FileMode.Open, FileAccess.Read, FileShare.Read))) {
                     while (true) {
                         int count1 = reader1.Read(buffer1, 0, bufferSize);
                         int count2 = reader2.Read(buffer2, 0, bufferSize);

@@ -1,5 +1,5 @@
 /*
- * Deletes the folder with everything in it when it exists; otherwise creates it.
+ * Deletes the folder with everything in it when it exists, then creates it empty.
  */
 using System.IO;
 
@@ -8,6 +8,7 @@ namespace Zalnovel.Platform {
         public static void Clear(string temp) {
             if (Directory.Exists(temp)) {
                 Directory.Delete(temp, true);
+                Directory.CreateDirectory(temp);
             } else {
                 Directory.CreateDirectory(temp);
             }

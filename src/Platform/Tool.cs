@@ -11,7 +11,7 @@ namespace Zalnovel.Platform
     {
         public static void Execute(string executable, string arguments)
         {
-            var p = new Process();
+            using var p = new Process();
             p.StartInfo.RedirectStandardOutput = true;
             p.StartInfo.CreateNoWindow = true;
             p.StartInfo.UseShellExecute = false;

@@ -136,6 +136,7 @@ namespace Zalnovel.Platform
                 return true;
             }
 
+            // After ED the second byte may be at most 9F, which leaves out the surrogates D800..DFFF.
             if (value >= 0xE1 && value <= 0xEF)
             {
                 if (position > length - 3)
@@ -144,7 +145,7 @@ namespace Zalnovel.Platform
                     return false;
                 }
 
-                if (buffer[position + 1] < 0x80 || buffer[position + 1] > 0xBF || buffer[position + 2] < 0x80 || buffer[position + 2] > 0xBF)
+                if (buffer[position + 1] < 0x80 || buffer[position + 1] > (value == 0xED ? 0x9F : 0xBF) || buffer[position + 2] < 0x80 || buffer[position + 2] > 0xBF)
                 {
                     bytes = 0;
                     return false;

@@ -116,6 +116,9 @@ namespace Zalnovel.Tests
             Assert.False(new Utf8Checker().Check(cp1251));
             Assert.Equal(Encoding.UTF8, EncodingType.GetType(utf8));
             Assert.Equal(1251, EncodingType.GetType(cp1251).CodePage);
+            var single = Path.Combine(folder, "single.bin");
+            File.WriteAllBytes(single, new byte[] { 0xFE });
+            Assert.Equal(1251, EncodingType.GetType(single).CodePage);
         }
 
         [Fact]
@@ -148,15 +151,19 @@ namespace Zalnovel.Tests
             Assert.True(FileSystem.FilesEqual(Path.Combine(source, "sub", "b.txt"), Path.Combine(copy, "sub", "b.txt")));
             Assert.False(FileSystem.FilesEqual(Path.Combine(source, "a.txt"), Path.Combine(copy, "sub", "b.txt")));
             Assert.False(FileSystem.FilesEqual(Path.Combine(source, "a.txt"), Path.Combine(copy, "none.txt")));
+            // the last byte starts a UTF-8 sequence that the file cuts off
+            File.WriteAllBytes(Path.Combine(source, "cut.bin"), new byte[] { 0x41, 0xC3 });
+            File.WriteAllBytes(Path.Combine(copy, "cut.bin"), new byte[] { 0x41, 0xC3 });
+            Assert.True(FileSystem.FilesEqual(Path.Combine(source, "cut.bin"), Path.Combine(copy, "cut.bin")));
             Assert.True(FileSystem.ArraysEqual(new byte[13], new byte[13]));
             Assert.False(FileSystem.ArraysEqual(new byte[13], new byte[12]));
 
             Document.Copy(Path.Combine(source, "a.txt"), Path.Combine(copy, "sub", "b.txt"));
             Assert.Equal("a", File.ReadAllText(Path.Combine(copy, "sub", "b.txt")));
             Folder.Clear(copy);
-            Assert.False(Directory.Exists(copy));
-            Folder.Clear(copy);
             Assert.Empty(Directory.GetFileSystemEntries(copy));
+            Folder.Clear(Path.Combine(copy, "new"));
+            Assert.True(Directory.Exists(Path.Combine(copy, "new")));
         }
 
         [Fact]
