@@ -8,10 +8,8 @@ namespace Zalnovel.Platform {
         public static void Clear(string temp) {
             if (Directory.Exists(temp)) {
                 Directory.Delete(temp, true);
-                Directory.CreateDirectory(temp);
-            } else {
-                Directory.CreateDirectory(temp);
             }
+            Directory.CreateDirectory(temp);
 
         }
     }
