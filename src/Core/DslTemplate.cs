@@ -58,8 +58,8 @@ namespace Zalnovel.Core
         {
             get
             {
-                MetaTextLine DSL = this.FBody.QueryNode("DSL");
-                return DSL.GetChildKeyNames();
+                MetaTextLine dsl = this.FBody.QueryNode("DSL");
+                return dsl.GetChildKeyNames();
             }
         }
 
@@ -215,19 +215,19 @@ namespace Zalnovel.Core
         }
         public bool Transform(MetaTextLine key, MetaTextLine next)
         {
-            MetaTextLine FTemplate = this.FBody.QueryNode("Template").Clone();
+            MetaTextLine template = this.FBody.QueryNode("Template").Clone();
             Dictionary<string, string> arguments = new Dictionary<string, string>();
-            string FParam = "";
+            string param = "";
             if (this.FIsClosure)
             {
                 string args = key.Value.Trim().Substring(this.FDslString.Length);
-                FParam = ParseClosureParameters(args, arguments);
+                param = ParseClosureParameters(args, arguments);
             }
-            if (FTemplate.KeyValue == "generate")
+            if (template.KeyValue == "generate")
             {
-                MetaTextLine newTemplete = new MetaTextLine("Template");
+                MetaTextLine newTemplate = new MetaTextLine("Template");
                 MetaTextLine block = new MetaTextLine(0, this.FDslString);
-                foreach (MetaTextLine n in FTemplate.Nodes)
+                foreach (MetaTextLine n in template.Nodes)
                 {
                     if (n.NodesCount > 0)
                     {
@@ -235,7 +235,7 @@ namespace Zalnovel.Core
                         bool anyFound = n.Nodes.Any(arg => key.QueryNode(arg.Key) != null);
                         if (anyFound)
                         {
-                            MetaTextLine pBlock = newTemplete.AddChildren(p, block.KeyValue);
+                            MetaTextLine pBlock = newTemplate.AddChildren(p, block.KeyValue);
                             foreach (MetaTextLine pn in n.Nodes)
                             {
                                 if (key.QueryNode(pn.Key) != null)
@@ -250,48 +250,48 @@ namespace Zalnovel.Core
                     if (key.QueryNode(n.Key) != null)
                     {
                         string p = block.Key + n.Key;
-                        MetaTextLine pBlock = newTemplete.AddChildren(p, block.KeyValue);
+                        MetaTextLine pBlock = newTemplate.AddChildren(p, block.KeyValue);
                         pBlock.AddChildren(n.Key, key.QueryNode(n.Key).KeyValue);
                     }
                     else
                     {
                         if (n.Key == "[[Next]]")
                         {
-                            newTemplete.AddChildren(n.Key, "");
+                            newTemplate.AddChildren(n.Key, "");
                         }
                     }
                 }
-                FTemplate = newTemplete;
+                template = newTemplate;
             }
 
-            bool FHasNext = false;
+            bool hasNext = false;
             List<Injection> injections = new List<Injection>();
             if (key.Nodes.Count > 0)
-                InjectSection("Content", FTemplate, key, injections);
+                InjectSection("Content", template, key, injections);
             foreach (MetaTextLine n in this.FBody.QueryNode("DSL").Nodes)
             {
                 switch (n.KeyValue)
                 {
                     case "closure":
-                        if (string.IsNullOrEmpty(FParam))
+                        if (string.IsNullOrEmpty(param))
                         {
-                            InjectSection(n.Key, FTemplate, key.QueryNode(n.Key), injections);
+                            InjectSection(n.Key, template, key.QueryNode(n.Key), injections);
                         }
                         else
                         {
                             MetaTextLine v = key.Clone();
-                            v.Value = FParam.Trim();
-                            MetaTextLine FNewContent = new MetaTextLine(0, "");
-                                FNewContent.AddChildren(v);
-                            InjectSection(n.Key, FTemplate, FNewContent, injections);
+                            v.Value = param.Trim();
+                            MetaTextLine newContent = new MetaTextLine(0, "");
+                                newContent.AddChildren(v);
+                            InjectSection(n.Key, template, newContent, injections);
                         }
                         continue;
                     case "section":
-                        InjectSection(n.Key, FTemplate, key.QueryNode(n.Key), injections);
+                        InjectSection(n.Key, template, key.QueryNode(n.Key), injections);
                         continue;
                     case "next":
-                        InjectSection(n.Key, FTemplate, next, injections);
-                        FHasNext = true;
+                        InjectSection(n.Key, template, next, injections);
+                        hasNext = true;
                         continue;
                     default:
                         arguments[n.Key] = n.KeyValue;
@@ -302,7 +302,7 @@ namespace Zalnovel.Core
                 }
             }
             if(arguments.Count > 0)
-                Refactor.UpdateProcedureBody(FTemplate, arguments);
+                Refactor.UpdateProcedureBody(template, arguments);
             foreach (MetaTextLine n in this.FBody.QueryNode("DSL").Nodes)
             {
                 if(n.KeyValue != "next")
@@ -327,16 +327,16 @@ namespace Zalnovel.Core
                         list.AddChild(next);
                     }
                 }
-                InjectSection("Next", FTemplate, list, injections);
-                if (!FHasNext) FHasNext = (c != injections.Count);
-                if(FHasNext)
+                InjectSection("Next", template, list, injections);
+                if (!hasNext) hasNext = (c != injections.Count);
+                if(hasNext)
                 {
                     uninject.AddRange(list.Nodes);
                 }
             }
             else
-                RemoveSection("Next", FTemplate);
-            InjectSection("Chain",FTemplate, key, injections);
+                RemoveSection("Next", template);
+            InjectSection("Chain",template, key, injections);
             foreach (var inj in injections)
             {
                 MetaTextLine q = inj.Parent.QueryNode("[[" + inj.Section + "]]");
@@ -377,45 +377,45 @@ namespace Zalnovel.Core
                     if (this.FIsVariardic)
                     {
                         string args = m.Groups["var"].Value;
-                        UpdateVariardic("...", FTemplate, args);
+                        UpdateVariardic("...", template, args);
                     }
                     if (this.FIsMultiVariardic)
                     {
                         string args = m.Groups["var1"].Value;
-                        UpdateVariardic("..1.", FTemplate, args);
-                        UpdateVariardic("?1", FTemplate, args);
+                        UpdateVariardic("..1.", template, args);
+                        UpdateVariardic("?1", template, args);
                         args = m.Groups["var2"].Value;
-                        UpdateVariardic("..2.", FTemplate, args);
-                        UpdateVariardic("?2", FTemplate, args);
+                        UpdateVariardic("..2.", template, args);
+                        UpdateVariardic("?2", template, args);
                         args = m.Groups["var3"].Value;
-                        UpdateVariardic("..3.", FTemplate, args);
-                        UpdateVariardic("?3", FTemplate, args);
+                        UpdateVariardic("..3.", template, args);
+                        UpdateVariardic("?3", template, args);
                     }
                     if (this.FIsMethod)
                     {
                         string args = Refactor.MakeVariableName(m.Groups["obj"].Value);
-                        UpdateVariardic("$", FTemplate, args);
+                        UpdateVariardic("$", template, args);
                     }
                     if(this.FIsOperator)
                     {
                         string args = m.Groups["variable"].Value;
-                        UpdateVariardic("@", FTemplate, args);
+                        UpdateVariardic("@", template, args);
                     }
                 }
             }
-            if (FHasNext)
+            if (hasNext)
             {
                 foreach (var p in uninject)
                     key.Parent.RemoveNode(p);
-                FHasNext = false;
+                hasNext = false;
             }
             var parent = key.Parent;
             if (parent != null)
             {
-                if (FTemplate.Nodes.Count == 1)
+                if (template.Nodes.Count == 1)
                 {
                     MetaTextLine send = parent.QueryNode("Send");
-                    if (FTemplate.Nodes[0].Key == "Send" && send != null)
+                    if (template.Nodes[0].Key == "Send" && send != null)
                     {
                         if (send.KeyValue != string.Empty)
                         {
@@ -431,18 +431,18 @@ namespace Zalnovel.Core
                         parent.RemoveNode(key);
                         key.Parent = null;
                         key.Key = Refactor.QueryNextSectionIndex(send);
-                        if (string.IsNullOrEmpty(FTemplate.Nodes[0].KeyValue))
+                        if (string.IsNullOrEmpty(template.Nodes[0].KeyValue))
                         {
-                            key.KeyValue = FTemplate.Nodes[0].KeyValue;
+                            key.KeyValue = template.Nodes[0].KeyValue;
                             send.AddChildren(key);
-                            key.SetChildren(FTemplate.Nodes[0].Nodes);
+                            key.SetChildren(template.Nodes[0].Nodes);
                         }
                         else
                         {
-                            key.KeyValue = FTemplate.Nodes[0].KeyValue;
+                            key.KeyValue = template.Nodes[0].KeyValue;
                             send.AddChildren(key);
                             key.Clear();
-                            foreach (MetaTextLine n in FTemplate.Nodes[0].Nodes)
+                            foreach (MetaTextLine n in template.Nodes[0].Nodes)
                             {
                                 if (!H.IsKeyword(n.Key))
                                     key.AddChildren(n);
@@ -455,19 +455,19 @@ namespace Zalnovel.Core
                     }
                     else
                     {
-                        key.Value = FTemplate.Nodes[0].Value;
-                        key.SetChildren(FTemplate.Nodes[0].Nodes);
+                        key.Value = template.Nodes[0].Value;
+                        key.SetChildren(template.Nodes[0].Nodes);
                     }
                     
                 }
                 else
                 {
                     parent.RemoveNode(key);
-                    Merge(parent, FTemplate.Nodes);
+                    Merge(parent, template.Nodes);
                 }
-                return FHasNext;
+                return hasNext;
             }
-            return FHasNext;
+            return hasNext;
         }
 
         private static void RemoveSection(string p, MetaTextLine template)
