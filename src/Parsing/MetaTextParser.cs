@@ -95,7 +95,7 @@ namespace Zalnovel.Parsing {
         }
         if (error) {
           if (reporter != null) {
-            reporter.RegisterMessage(Severity.Error, i - 1, 0, 1, "E0000007 Нарушение формата UniText (разрыв в теле скрипта. Инструкции далее исполняться не будут).");
+            reporter.RegisterMessage(Severity.Error, i - 1, 0, 1, Errors.E0000007);
           }
           error = false;
         }
@@ -112,14 +112,14 @@ namespace Zalnovel.Parsing {
             }
             else {
               if (reporter != null) {
-                reporter.RegisterMessage(Severity.Error, i, 0, beginIndentAmount, Zalnovel.Platform.Math.IsOdd(beginIndentAmount) ? "E0000001 Нарушение формата UniText (нечетный отступ)." : "E0000002 Нарушение формата UniText (ошибка в иерархии - слишком большой отступ).", new QuickFixIdent(new MetaTextLine(i, beginLine)));
+                reporter.RegisterMessage(Severity.Error, i, 0, beginIndentAmount, Zalnovel.Platform.Math.IsOdd(beginIndentAmount) ? Errors.E0000001 : Errors.E0000002, new QuickFixIdent(new MetaTextLine(i, beginLine)));
               }
             }
           }
           else if (beginIndentAmount < identLevel) {
             if ((Zalnovel.Platform.Math.IsOdd(beginIndentAmount) && (beginIndentAmount != 0))) {
               if (reporter != null) {
-                reporter.RegisterMessage(Severity.Error, i, 0, beginIndentAmount, "E0000001 Нарушение формата UniText (нечетный отступ).", new QuickFixIdent(new MetaTextLine(i, beginLine)));
+                reporter.RegisterMessage(Severity.Error, i, 0, beginIndentAmount, Errors.E0000001, new QuickFixIdent(new MetaTextLine(i, beginLine)));
               }
             }
             else {
@@ -265,7 +265,7 @@ namespace Zalnovel.Parsing {
             nonutx = false;
           }
           if (error) {
-            reporter.RegisterMessage(Severity.Error, currentLine - 1, 0, 1, "E0000007 Нарушение формата UniText (разрыв в теле скрипта. Инструкции далее исполняться не будут).");
+            reporter.RegisterMessage(Severity.Error, currentLine - 1, 0, 1, Errors.E0000007);
             error = false;
           }
           var keyValue = source.Substring(lastPosition, currentPosition - lastPosition).Trim();
@@ -275,13 +275,13 @@ namespace Zalnovel.Parsing {
               currentNode = new MetaTextLine(currentLine, keyValue, currentNode);
             }
             else {
-              reporter.RegisterMessage(Severity.Error, currentLine, 0, spacecounter, Zalnovel.Platform.Math.IsOdd(spacecounter) ? "E0000001 Нарушение формата UniText (нечетный отступ)." : "E0000002 Нарушение формата UniText (ошибка в иерархии - слишком большой отступ).", new QuickFixIdent(new MetaTextLine(currentLine, keyValue)));
+              reporter.RegisterMessage(Severity.Error, currentLine, 0, spacecounter, Zalnovel.Platform.Math.IsOdd(spacecounter) ? Errors.E0000001 : Errors.E0000002, new QuickFixIdent(new MetaTextLine(currentLine, keyValue)));
             }
           }
           else
             if (spacecounter < identLevel) {
               if ((Zalnovel.Platform.Math.IsOdd(spacecounter) && (spacecounter != 0))) {
-                reporter.RegisterMessage(Severity.Error, currentLine, 0, spacecounter, "E0000001 Нарушение формата UniText (нечетный отступ).", new QuickFixIdent(new MetaTextLine(currentLine, keyValue)));
+                reporter.RegisterMessage(Severity.Error, currentLine, 0, spacecounter, Errors.E0000001, new QuickFixIdent(new MetaTextLine(currentLine, keyValue)));
               }
               else {
                 var offset = (identLevel - spacecounter) / 2;
