@@ -52,15 +52,15 @@ namespace Zalnovel.Core
                     data.Add(0x0B);
                     return;
                 case "null":
-                    data.Add(0x05);
+                    data.Add((byte)PackageType.Null);
                     return;
                 case "true":
                 case "True":
-                    data.Add(0x06);
+                    data.Add((byte)PackageType.True);
                     return;
                 case "false":
                 case "False":
-                    data.Add(0x07);
+                    data.Add((byte)PackageType.Bool);
                     return;
             }
 
