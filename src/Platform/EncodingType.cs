@@ -19,10 +19,8 @@ namespace Zalnovel.Platform {
             Encoding result = Encoding.GetEncoding(1251);
 
             var reader = new BinaryReader(fs, Encoding.Default);
-            long ax = fs.Length;
-            int axx;
-            int.TryParse(ax.ToString(), out axx);
-            var bytes = reader.ReadBytes(axx);
+            int.TryParse(fs.Length.ToString(), out int length);
+            var bytes = reader.ReadBytes(length);
 
             if (IsUtf8Bytes(bytes) || (bytes[0] == 0xEF && bytes[1] == 0xBB && bytes[2] == 0xBF))
             {
