@@ -31,7 +31,7 @@ namespace Zalnovel.Platform {
         /// uppercase, which is why ToByteArray uppercases first.
         /// </summary>
         public static int GetHexVal(char hex) {
-            int val = (int)hex;
+            int val = hex;
             return val - (val < 58 ? 48 : 55);
         }
 
