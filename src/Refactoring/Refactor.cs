@@ -119,7 +119,7 @@ namespace Zalnovel.Refactoring
             }
             var l = step.Length;
             var prefLast = step[l - 1] + 1;
-            return prefLast <= 122 ? step.Substring(0, l - 1) + ((char)prefLast) : step + ('a');
+            return prefLast <= 122 ? step.Substring(0, l - 1) + (char)prefLast : step + 'a';
         }
 
         /// <summary>
@@ -158,11 +158,11 @@ namespace Zalnovel.Refactoring
                 {
                     var l = step.Length;
                     var prefLast = step[l - 1] + 1;
-                    if (prefLast <= 122) return step.Substring(0, l - 1) + ((char)prefLast);
+                    if (prefLast <= 122) return step.Substring(0, l - 1) + (char)prefLast;
                     break;
                 }
             }
-            return step + ('a');
+            return step + 'a';
         }
 
         public static string DecapitalizeFirstLetter(string p)
@@ -179,7 +179,7 @@ namespace Zalnovel.Refactoring
             for (;;)
             {
                 var nc = l.Nodes.Count;
-                if (l.Nodes.Count == 0) return new Place((l).Length, (l).Index);
+                if (l.Nodes.Count == 0) return new Place(l.Length, l.Index);
                 l = l.Nodes[nc - 1];
             }
         }
@@ -208,7 +208,7 @@ namespace Zalnovel.Refactoring
         {
             var parent = start.Parent;
             var i = 0; var max = parent.Nodes.Count;
-            while (i < max) { if ((parent.Nodes[i]) == start) break; i++; }
+            while (i < max) { if (parent.Nodes[i] == start) break; i++; }
             if (i + count < max)
             {
                 var p = parent.Nodes[i + count].Index;
@@ -269,7 +269,7 @@ namespace Zalnovel.Refactoring
                 var count = s.Parent.Nodes.Count;
                 for (var k = 0; k < count; k++)
                 {
-                    if ((s.Parent.Nodes[k]) == (s))
+                    if (s.Parent.Nodes[k] == s)
                     {
                         k++;
                         if (k < count)
