@@ -1,7 +1,7 @@
 /*
  * Reports host-dependent path and executable conventions. The separator and the executable suffix
- * are computed once, when the class is first used, from IsLinux. IsLinux casts
- * Environment.OSVersion.Platform to int and compares it with three ids.
+ * are computed once, when the class is first used, from IsLinux. IsLinux compares
+ * Environment.OSVersion.Platform with Unix, MacOSX and 128, an id that has no PlatformID name.
  */
 using System;
 
@@ -21,8 +21,8 @@ namespace Zalnovel.Platform
         {
             get
             {
-                var pid = (int)Environment.OSVersion.Platform;
-                return (pid == 4) || (pid == 6) || (pid == 128);
+                var pid = Environment.OSVersion.Platform;
+                return (pid == PlatformID.Unix) || (pid == PlatformID.MacOSX) || ((int)pid == 128);
             }
         }
 
