@@ -69,7 +69,7 @@ namespace Zalnovel.Tools.Lisp.Optimizer
 
             SystemCallsToAsm();
             RemoveZeroJumps();
-            RemoveJupsAfterReturn();
+            RemoveJumpsAfterReturn();
             RemoveJumpToJumps();
 
             while (RemoveRedundantStackOperations()) { } // should be first, also needs to run before merging operations!
@@ -134,7 +134,7 @@ namespace Zalnovel.Tools.Lisp.Optimizer
             }
         }
 
-        void RemoveJupsAfterReturn()
+        void RemoveJumpsAfterReturn()
         {
             var i = 0;
             while (i < CodeSegment.Count - 2)
